@@ -15,10 +15,8 @@ public class ItemDrop : MonoBehaviour
         public enum ItemType
         {
             Material = 1,
-            Consumable = 2,
             OneHandedWeapon = 3,
             Customization = 10,
-            Trophy = 13,
             Fish = 21,
         }
 
