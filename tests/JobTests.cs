@@ -18,17 +18,23 @@ namespace Tests
         [Fact]
         public void LoadPatchesTheStandAndARequireApiAboveTheCoreRefuses()
         {
-            Assert.Contains(Plugin.PluginGuid, Harmony.GetPatchInfo(CanAttach).Owners);
-
+            UnityEngine.Object.Destroy(Loader);
             var log = new StringWriter();
             var was = Console.Out;
             Console.SetOut(log);
+            var loader = World.Load();
             try
             {
+                Assert.Contains(Plugin.PluginGuid, Harmony.GetPatchInfo(CanAttach).Owners);
                 Assert.False(CorePlugin.RequireApi(Plugin.PluginName, CorePlugin.Api + 1));
                 Assert.True(CorePlugin.RequireApi(Plugin.PluginName, CorePlugin.Api));
             }
-            finally { Console.SetOut(was); }
+            finally
+            {
+                Console.SetOut(was);
+                UnityEngine.Object.Destroy(loader);
+            }
+            Assert.Contains("[Info   :BrasaVo Display Everything] BrasaVo Display Everything 1.0.0 loaded", log.ToString());
             Assert.Contains("[Error  :BrasaVo Core] BrasaVo Display Everything needs BrasaVo Core API 2", log.ToString());
         }
 
