@@ -26,7 +26,7 @@ namespace BrasaVo.DisplayEverything
 
         private const float FaceShare = 1.75f;
 
-        private static UnityEngine.Quaternion? _flatPose;
+        private static Quaternion? _flatPose;
 
         private static Shader _standard;
 

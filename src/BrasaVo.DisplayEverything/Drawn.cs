@@ -319,7 +319,7 @@ namespace BrasaVo.DisplayEverything
         /// </summary>
         static void Photograph(Vector3 centre, Vector3 look, Vector3 up, float half, System.Action<Vector3> drawn)
         {
-            var cam = (Component)CameraFor();
+            var cam = CameraFor();
             Aim(centre, look, up, half);
             Shoot(Films(ref _big, Size), out var black, out var white);
 

@@ -16,7 +16,6 @@ namespace BrasaVo.DisplayEverything
             var scaled = top.transform;
             var box = top.bounds;
             if (box.size.y <= 0) return;
-            _ = scaled.lossyScale;
 
             int upAxis = 0;
             float alignedAxis = -1f;
