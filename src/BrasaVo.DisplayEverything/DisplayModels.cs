@@ -117,24 +117,24 @@ namespace BrasaVo.DisplayEverything
                 ? ground
                 : item;
             ZNetView.m_forceDisableInit = true;
-            GameObject tidy;
+            GameObject copy;
             try
             {
-                tidy = UnityEngine.Object.Instantiate(source, attach.transform, false);
+                copy = UnityEngine.Object.Instantiate(source, attach.transform, false);
             }
             finally
             {
                 ZNetView.m_forceDisableInit = false;
             }
-            tidy.name = source.name;
-            tidy.transform.localPosition = Vector3.zero;
+            copy.name = source.name;
+            copy.transform.localPosition = Vector3.zero;
 
-            tidy.transform.localRotation = source == ground
+            copy.transform.localRotation = source == ground
                 ? FlatPose() * ground.transform.localRotation
                 : Quaternion.identity;
             if (source == ground) GameStood.Add(item.name);
-            Strip(tidy);
-            PlainPlants(tidy);
+            Strip(copy);
+            PlainPlants(copy);
             Made[item.name] = attach;
             Ours.Add(attach);
             return attach;
@@ -145,10 +145,10 @@ namespace BrasaVo.DisplayEverything
             if (!_flatPose.HasValue)
             {
                 var stand = ZNetScene.instance ? ZNetScene.instance.GetPrefab("itemstandh") : null;
-                var std = stand ? stand.GetComponentInChildren<ItemStand>(true) : null;
-                var state = std ? std.GetAttach(null) : null;
-                if (state == null) return Quaternion.identity;
-                _flatPose = Quaternion.Inverse(stand.transform.rotation) * state.rotation;
+                var itemStand = stand ? stand.GetComponentInChildren<ItemStand>(true) : null;
+                var attach = itemStand ? itemStand.GetAttach(null) : null;
+                if (attach == null) return Quaternion.identity;
+                _flatPose = Quaternion.Inverse(stand.transform.rotation) * attach.rotation;
             }
             return _flatPose.Value;
         }
@@ -247,21 +247,21 @@ namespace BrasaVo.DisplayEverything
             if (tall == flat) tall = (flat + 1) % 3;
             var turn = 3 - flat - tall;
             var up = flat;
-            var measured = fish || dims[flat] < FlatShare * dims[turn];
+            var liesFlat = fish || dims[flat] < FlatShare * dims[turn];
             if (faces is Vector3 f)
             {
-                var measured_out = new[] { f.x, f.y, f.z };
+                var areas = new[] { f.x, f.y, f.z };
                 var way = 0;
-                for (var av = 1; av < 3; av++)
-                    if (measured_out[av] > measured_out[way]) way = av;
-                if (fish || measured_out[way] >= FaceShare * Mathf.Max(measured_out[(way + 1) % 3],
-                    measured_out[(way + 2) % 3]))
+                for (var a = 1; a < 3; a++)
+                    if (areas[a] > areas[way]) way = a;
+                if (fish || areas[way] >= FaceShare * Mathf.Max(areas[(way + 1) % 3],
+                    areas[(way + 2) % 3]))
                 {
                     up = way;
-                    measured = true;
+                    liesFlat = true;
                 }
             }
-            return measured
+            return liesFlat
                 ? new Pose { Up = up, Along = dims[(up + 1) % 3] >= dims[(up + 2) % 3] ? (up + 1) % 3 : (up + 2) % 3,
                     Flat = true }
                 : size.y > LieDown * Mathf.Max(size.x, size.z)
@@ -311,12 +311,12 @@ namespace BrasaVo.DisplayEverything
             var outward = flat ? Level(stand.forward) : OutOfStand(stand, attachPoint, visual);
 
             var frame = MainFrame(visual);
-            var havePlan = LocalBounds(visual, frame, out var bounds);
+            var haveBounds = LocalBounds(visual, frame, out var bounds);
             var prefab = item != null && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(item) : null;
             var fish = prefab != null && Stands.IsFish(prefab);
             var along = new[] { Vector3.right, Vector3.up, Vector3.forward };
 
-            if (!havePlan)
+            if (!haveBounds)
             {
                 if (flat) tf.rotation = Quaternion.LookRotation(outward, Vector3.up);
             }
@@ -326,16 +326,16 @@ namespace BrasaVo.DisplayEverything
             }
             else
             {
-                var hung = Drawn.Faces(item != null ? item + "|faces" : null, visual, frame, out var facesOut)
+                var faces = Drawn.Faces(item != null ? item + "|faces" : null, visual, frame, out var facesOut)
                     ? facesOut : (Vector3?)null;
-                var lying = Lying(bounds.size, hung, fish);
+                var lying = Lying(bounds.size, faces, fish);
                 if (!lying.Flat && frame != Quaternion.identity)
                 {
                     frame = Quaternion.identity;
                     LocalBounds(visual, frame, out bounds);
-                    hung = Drawn.Faces(item != null ? item + "|faces|model" : null, visual, frame, out facesOut)
+                    faces = Drawn.Faces(item != null ? item + "|faces|model" : null, visual, frame, out facesOut)
                         ? facesOut : (Vector3?)null;
-                    lying = Lying(bounds.size, hung, fish);
+                    lying = Lying(bounds.size, faces, fish);
                 }
                 if (flat)
                 {
@@ -346,7 +346,7 @@ namespace BrasaVo.DisplayEverything
                 }
                 else
                 {
-                    Hang(bounds.size, hung, lying, item != null && GameStood.Contains(item),
+                    Hang(bounds.size, faces, lying, item != null && GameStood.Contains(item),
                         out var outAxis, out var upAxis);
                     var rest = Quaternion.LookRotation(along[outAxis], along[upAxis]);
                     tf.rotation = Quaternion.LookRotation(outward, Vector3.up) * Quaternion.Inverse(rest)
@@ -362,7 +362,7 @@ namespace BrasaVo.DisplayEverything
                 visual, outward, up, sideways, out var reach);
             if (!measured)
             {
-                if (!Bounds(visual, out var shown)) return;
+                if (!ShownBounds(visual, out var shown)) return;
                 var at = shown.center - tf.position;
                 var center = new Drawn.Reach
                 {
@@ -431,10 +431,10 @@ namespace BrasaVo.DisplayEverything
 
         private static float Face(Transform stand, Transform attachPoint, Vector3 outward)
         {
-            var holes = Pegs.Of(stand, attachPoint, outward);
+            var pegs = Pegs.Of(stand, attachPoint, outward);
             var face = float.MinValue;
             foreach (var r in StandParts(stand))
-                if (!holes.Contains(r))
+                if (!pegs.Contains(r))
                     foreach (var corner in Drawn.Corners(r))
                         face = Mathf.Max(face, Vector3.Dot(corner, outward));
             return face > float.MinValue ? face : Vector3.Dot(attachPoint.position, outward);
@@ -636,9 +636,9 @@ namespace BrasaVo.DisplayEverything
                 {
                     var corner = b.center + Vector3.Scale(b.extents,
                         new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                    var local_corner = unframe * tf.InverseTransformPoint(r.transform.TransformPoint(corner));
-                    if (!any) { local = new Bounds(local_corner, Vector3.zero); any = true; }
-                    else local.Encapsulate(local_corner);
+                    var localCorner = unframe * tf.InverseTransformPoint(r.transform.TransformPoint(corner));
+                    if (!any) { local = new Bounds(localCorner, Vector3.zero); any = true; }
+                    else local.Encapsulate(localCorner);
                 }
             }
             return any;
@@ -651,7 +651,7 @@ namespace BrasaVo.DisplayEverything
             Mathf.Abs(d.x) * bounds.extents.x + Mathf.Abs(d.y) * bounds.extents.y +
             Mathf.Abs(d.z) * bounds.extents.z;
 
-        private static bool Bounds(GameObject visual, out Bounds bounds)
+        private static bool ShownBounds(GameObject visual, out Bounds bounds)
         {
             bounds = default;
             var any = false;

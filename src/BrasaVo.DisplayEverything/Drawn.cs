@@ -214,7 +214,7 @@ namespace BrasaVo.DisplayEverything
             }
             if (parts.Count == 0) return false;
 
-            var v = false;
+            var shown = false;
             using (Alone(thing, parts))
             {
                 var cam = CameraFor();
@@ -234,8 +234,8 @@ namespace BrasaVo.DisplayEverything
                 cam.transform.position = new Vector3(mid.x, below, mid.z);
                 cam.transform.rotation = Quaternion.LookRotation(Vector3.up, outward);
 
-                v = Shows(peak + 0.001f);
-                if (v)
+                shown = Shows(peak + 0.001f);
+                if (shown)
                 {
                     var lo = bottom - 0.001f;
                     var hi = peak + 0.001f;
@@ -248,8 +248,8 @@ namespace BrasaVo.DisplayEverything
                 }
             }
 
-            if (k != null) KnownRest[k] = v ? lowest - position.y : float.NaN;
-            return v;
+            if (k != null) KnownRest[k] = shown ? lowest - position.y : float.NaN;
+            return shown;
         }
 
         /// <summary>
@@ -324,14 +324,14 @@ namespace BrasaVo.DisplayEverything
             Shoot(Films(ref _big, Size), out var black, out var white);
 
             var right = cam.transform.right;
-            var pixel = cam.transform.up;
+            var upward = cam.transform.up;
             for (var row = 0; row < Size; row++)
                 for (var col = 0; col < Size; col++)
                     if (IsDrawn(black[row * Size + col], white[row * Size + col]))
                     {
                         var across = ((col + 0.5f) / Size * 2f - 1f) * half;
                         var high = ((row + 0.5f) / Size * 2f - 1f) * half;
-                        drawn(centre + right * across + pixel * high);
+                        drawn(centre + right * across + upward * high);
                     }
         }
 

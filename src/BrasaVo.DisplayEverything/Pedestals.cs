@@ -18,14 +18,14 @@ namespace BrasaVo.DisplayEverything
             if (box.size.y <= 0) return;
 
             int upAxis = 0;
-            float alignedAxis = -1f;
+            float mostAligned = -1f;
             Vector3[] localAxes = { scaled.right, scaled.up, scaled.forward };
             for (int i = 0; i < localAxes.Length; i++)
             {
                 float aligned = Mathf.Abs(Vector3.Dot(localAxes[i], Vector3.up));
-                if (aligned > alignedAxis) { alignedAxis = aligned; upAxis = i; }
+                if (aligned > mostAligned) { mostAligned = aligned; upAxis = i; }
             }
-            if (alignedAxis < 0.99f) return; // leaning or canted. Never guess.
+            if (mostAligned < 0.99f) return; // leaning or canted. Never guess.
 
             float factor = (box.size.y + by) / box.size.y;
             int key = stand.GetInstanceID();

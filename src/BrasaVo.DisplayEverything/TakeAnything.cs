@@ -71,11 +71,11 @@ namespace BrasaVo.DisplayEverything
             var prefab = itemHash != 0 && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemHash) : null;
 
             // An item the game draws right is left where the game put it; anything else is fitted by us.
-            var standard = wanted != null && prefab != null && !Stands.ShowsAsGame(__instance, prefab);
+            var fitted = wanted != null && prefab != null && !Stands.ShowsAsGame(__instance, prefab);
 
             if (!wallMounted) Pedestals.PutBack(__instance.transform);
 
-            Pegs.Set(__instance, !standard);
+            Pegs.Set(__instance, !fitted);
 
             if (wanted == null || prefab == null) return;
 
@@ -88,7 +88,7 @@ namespace BrasaVo.DisplayEverything
                 else system.enabled = false;
             }
 
-            if (!standard) return;
+            if (!fitted) return;
 
             DisplayModels.FitOnStand(__instance, wanted, prefab.name);
         }
